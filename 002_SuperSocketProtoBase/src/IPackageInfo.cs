@@ -1,0 +1,9 @@
+namespace SuperSocket.ProtoBase
+{
+    /// <summary>
+    /// Package info interface
+    /// </summary>
+    public interface IPackageInfo
+    {
+    }
+}
