@@ -188,9 +188,8 @@ namespace SuperSocket.ProtoBase
                             // Total package length is the body length plus 20 bytes of framing; a
                             // body of 100 gives 120.
                             m_packageLen = bodyLen + 20; // 确定包长度
-                            // The package cannot be complete in this segment yet, so wait for more
-                            // data.
-                            if (m_packageLen > currentSearchStartPos + m_EndSearchState.Mark.Length)
+                            // No byte of the end mark can have arrived yet, so wait for more data.
+                            if (m_packageLen > data.Total + m_EndSearchState.Mark.Length)
                             {
                                 return default(TPackageInfo);
                             }
@@ -222,7 +221,7 @@ namespace SuperSocket.ProtoBase
                 if (packageLength < m_packageLen)
                 {
                     // continue find end mark
-                    prevStartPos = endMarkIndex + m_EndSearchState.Mark.Length;
+                    prevStartPos = offset + mlfsPos;
                     currentSearchStartPos = length - mlfsPos;
 
                     if (currentSearchStartPos == 0)
