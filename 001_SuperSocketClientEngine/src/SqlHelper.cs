@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Data.SqlClient;
 
@@ -8,9 +9,13 @@ namespace SuperSocket.ClientEngine
     /// </summary>
     public class SqlHelper
     {
+        /// <summary>
+        /// The caller's connection string from the SQLHELPER_CONNECTION_STRING environment variable,
+        /// else the built-in one.
+        /// </summary>
         public static string GetSqlConnectionString()
         {
-            return "Data Source=203.0.113.10,1344; User ID=sa;Password=<password>;Initial Catalog=pigFarmSteward;";
+            return Environment.GetEnvironmentVariable("SQLHELPER_CONNECTION_STRING") ?? "Data Source=203.0.113.10,1344; User ID=sa;Password=<password>;Initial Catalog=pigFarmSteward;";
         }
 
         //Execute the SQL statement of no return valuesss
