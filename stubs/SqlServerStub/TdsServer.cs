@@ -77,9 +77,6 @@ namespace SqlServerStub
                         Reply(stream, header[0], message.ToArray());
                     }
                 }
-                catch (EndOfStreamException)
-                {
-                }
                 catch (IOException)
                 {
                 }
@@ -213,35 +210,34 @@ namespace SqlServerStub
         private static void WriteResult(BinaryWriter w, SqliteDataReader reader)
         {
             var rows = new List<object[]>();
-            var types = new string[reader.FieldCount];
+            var declared = new string[reader.FieldCount];
             while (reader.Read())
             {
                 var row = new object[reader.FieldCount];
                 reader.GetValues(row);
                 rows.Add(row);
                 if (rows.Count == 1)
-                    for (var i = 0; i < types.Length; i++)
-                        types[i] = reader.GetDataTypeName(i).ToUpperInvariant();
+                    for (var i = 0; i < row.Length; i++)
+                        declared[i] = reader.GetDataTypeName(i);
             }
 
             w.Write((byte)0x81);
-            w.Write((ushort)types.Length);
+            w.Write((ushort)declared.Length);
+            var types = new byte[declared.Length];
+            var sizes = new byte[declared.Length];
             for (var i = 0; i < types.Length; i++)
             {
-                types[i] = TdsType(types[i] ?? reader.GetDataTypeName(i).ToUpperInvariant());
+                TdsType((declared[i] ?? reader.GetDataTypeName(i)).ToUpperInvariant(), out types[i], out sizes[i]);
                 w.Write(0); // user type
                 w.Write((ushort)1); // nullable
-                if (types[i] == "S")
+                w.Write(types[i]);
+                if (types[i] == 0xE7)
                 {
-                    w.Write((byte)0xE7);
                     w.Write((ushort)8000);
                     w.Write(Collation);
                 }
                 else
-                {
-                    w.Write(types[i] == "B" ? (byte)0x68 : types[i] == "F" ? (byte)0x6D : (byte)0x26);
-                    w.Write(types[i] == "B" ? (byte)1 : types[i] == "I" ? (byte)4 : (byte)8);
-                }
+                    w.Write(sizes[i]);
                 BVarChar(w, reader.GetName(i));
             }
 
@@ -252,32 +248,24 @@ namespace SqlServerStub
                 {
                     var value = row[i];
                     if (value is DBNull)
-                        w.Write(types[i] == "S" ? new byte[] { 0xFF, 0xFF } : new byte[] { 0 });
-                    else if (types[i] == "S")
+                        w.Write(types[i] == 0xE7 ? new byte[] { 0xFF, 0xFF } : new byte[1]);
+                    else if (types[i] == 0xE7)
                     {
                         var text = Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
                         w.Write((ushort)text.Length);
                         w.Write(text);
                     }
-                    else if (types[i] == "B")
-                    {
-                        w.Write((byte)1);
-                        w.Write(Convert.ToBoolean(value));
-                    }
-                    else if (types[i] == "F")
-                    {
-                        w.Write((byte)8);
-                        w.Write(Convert.ToDouble(value, CultureInfo.InvariantCulture));
-                    }
-                    else if (types[i] == "I")
-                    {
-                        w.Write((byte)4);
-                        w.Write(Convert.ToInt32(value, CultureInfo.InvariantCulture));
-                    }
                     else
                     {
-                        w.Write((byte)8);
-                        w.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture));
+                        w.Write(sizes[i]);
+                        if (types[i] == 0x68)
+                            w.Write(Convert.ToBoolean(value));
+                        else if (types[i] == 0x6D)
+                            w.Write(Convert.ToDouble(value, CultureInfo.InvariantCulture));
+                        else if (sizes[i] == 4)
+                            w.Write(Convert.ToInt32(value, CultureInfo.InvariantCulture));
+                        else
+                            w.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -285,20 +273,23 @@ namespace SqlServerStub
         }
 
         /// <summary>
-        /// The SQL Server type for a SQLite declared type or storage class: I int, L bigint,
-        /// F float, B bit, S nvarchar.
+        /// The SQL Server type (intn, bitn, floatn or nvarchar) for a SQLite declared type or storage class.
         /// </summary>
-        private static string TdsType(string declared)
+        private static void TdsType(string declared, out byte type, out byte size)
         {
-            if (declared == "INTEGER" || declared.Contains("BIGINT"))
-                return "L";
-            if (declared.Contains("INT"))
-                return "I";
+            type = 0x26; // intn
+            size = 8;
             if (declared.Contains("BIT") || declared.Contains("BOOL"))
-                return "B";
-            if (declared.Contains("REAL") || declared.Contains("FLOA") || declared.Contains("DOUB"))
-                return "F";
-            return "S";
+            {
+                type = 0x68;
+                size = 1;
+            }
+            else if (declared.Contains("REAL") || declared.Contains("FLOA") || declared.Contains("DOUB"))
+                type = 0x6D;
+            else if (!declared.Contains("INT"))
+                type = 0xE7;
+            else if (declared != "INTEGER" && !declared.Contains("BIGINT"))
+                size = 4;
         }
 
         private static void Done(BinaryWriter w, ushort status, ushort command, long count)
