@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using SuperSocket.ProtoBase;
 
@@ -54,12 +55,8 @@ namespace ProtoBaseExample
         public static byte[] Encode(string key, string header, string body)
         {
             var bodyBytes = Encoding.UTF8.GetBytes(body);
-            var package = new List<byte>(DeviceReceiveFilter.BeginMark);
-            package.AddRange(BitConverter.GetBytes(bodyBytes.Length));
-            package.AddRange(Encoding.ASCII.GetBytes(key + header));
-            package.AddRange(bodyBytes);
-            package.AddRange(DeviceReceiveFilter.EndMark);
-            return package.ToArray();
+            return DeviceReceiveFilter.BeginMark.Concat(BitConverter.GetBytes(bodyBytes.Length)).Concat(Encoding.ASCII.GetBytes(key + header))
+                .Concat(bodyBytes).Concat(DeviceReceiveFilter.EndMark).ToArray();
         }
 
         /// <summary>
@@ -92,14 +89,8 @@ namespace ProtoBaseExample
 
         public static void Main()
         {
-            var stream = new List<byte>();
-            stream.AddRange(Encode("LOGN", "00000001", "pen 7 online"));
-            stream.AddRange(Encode("TEMP", "00000002", "21.5C >> 20C"));
-            stream.AddRange(Encode("FEED", "00000003", "ok"));
-            var bytes = stream.ToArray();
-            var reads = new List<ArraySegment<byte>>();
-            for (var pos = 0; pos < bytes.Length; pos += 5)
-                reads.Add(new ArraySegment<byte>(bytes, pos, Math.Min(5, bytes.Length - pos)));
+            var bytes = Encode("LOGN", "00000001", "pen 7 online").Concat(Encode("TEMP", "00000002", "21.5C >> 20C")).Concat(Encode("FEED", "00000003", "ok")).ToArray();
+            var reads = Enumerable.Range(0, (bytes.Length + 4) / 5).Select(i => new ArraySegment<byte>(bytes, i * 5, Math.Min(5, bytes.Length - i * 5)));
 
             var filter = new DeviceReceiveFilter();
             foreach (var request in Receive(filter, reads))

@@ -129,7 +129,7 @@ namespace SqlServerStub
                     Execute(new BinaryWriter(result), sql, parameters);
                     w.Write(result.ToArray());
                 }
-                catch (Exception e) when (e is SqliteException || e is NotSupportedException || e is InvalidCastException || e is FormatException)
+                catch (Exception e) when (e is SqliteException || e is NotSupportedException)
                 {
                     Token(w, 0xAA, t =>
                     {
@@ -209,25 +209,14 @@ namespace SqlServerStub
 
         private static void WriteResult(BinaryWriter w, SqliteDataReader reader)
         {
-            var rows = new List<object[]>();
-            var declared = new string[reader.FieldCount];
-            while (reader.Read())
-            {
-                var row = new object[reader.FieldCount];
-                reader.GetValues(row);
-                rows.Add(row);
-                if (rows.Count == 1)
-                    for (var i = 0; i < row.Length; i++)
-                        declared[i] = reader.GetDataTypeName(i);
-            }
-
+            // The reader is on the first row already, so computed columns give that row's storage class.
             w.Write((byte)0x81);
-            w.Write((ushort)declared.Length);
-            var types = new byte[declared.Length];
-            var sizes = new byte[declared.Length];
+            w.Write((ushort)reader.FieldCount);
+            var types = new byte[reader.FieldCount];
+            var sizes = new byte[reader.FieldCount];
             for (var i = 0; i < types.Length; i++)
             {
-                TdsType((declared[i] ?? reader.GetDataTypeName(i)).ToUpperInvariant(), out types[i], out sizes[i]);
+                TdsType(reader.GetDataTypeName(i).ToUpperInvariant(), out types[i], out sizes[i]);
                 w.Write(0); // user type
                 w.Write((ushort)1); // nullable
                 w.Write(types[i]);
@@ -241,12 +230,13 @@ namespace SqlServerStub
                 BVarChar(w, reader.GetName(i));
             }
 
-            foreach (var row in rows)
+            var rows = 0;
+            for (; reader.Read(); rows++)
             {
                 w.Write((byte)0xD1);
-                for (var i = 0; i < row.Length; i++)
+                for (var i = 0; i < types.Length; i++)
                 {
-                    var value = row[i];
+                    var value = reader.GetValue(i);
                     if (value is DBNull)
                         w.Write(types[i] == 0xE7 ? new byte[] { 0xFF, 0xFF } : new byte[1]);
                     else if (types[i] == 0xE7)
@@ -269,7 +259,7 @@ namespace SqlServerStub
                     }
                 }
             }
-            Done(w, 0x11, 0xC1, rows.Count);
+            Done(w, 0x11, 0xC1, rows);
         }
 
         /// <summary>
