@@ -8,8 +8,8 @@ using Xunit;
 
 public class ReceiveFilterTests
 {
-    private const string Expected = "TEMP 00000002 21.5C >> 20C|FEED 00000003 ok";
-    private static readonly byte[] Two = Program.Encode("TEMP", "00000002", "21.5C >> 20C").Concat(Program.Encode("FEED", "00000003", "ok")).ToArray();
+    private const string Expected = "TEMP 00000002 21.5C >> 20C>|FEED 00000003 ok";
+    private static readonly byte[] Two = Program.Encode("TEMP", "00000002", "21.5C >> 20C>").Concat(Program.Encode("FEED", "00000003", "ok")).ToArray();
 
     private static string Receive(DeviceReceiveFilter filter, byte[] bytes, params int[] cuts)
     {

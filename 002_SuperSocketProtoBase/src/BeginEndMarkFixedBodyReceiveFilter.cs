@@ -217,10 +217,11 @@ namespace SuperSocket.ProtoBase
                 // current segment.
                 var packageLength = (data.Total - length + mlfsPos);
                 // The match ended before the declared length, so it was body data; continue
-                // searching after it.
+                // searching after it, keeping the part of the mark that may begin the real one.
                 if (packageLength < m_packageLen)
                 {
                     // continue find end mark
+                    StateFullSearch.SearchMark(m_EndSearchState.Mark, 1, m_EndSearchState.Mark.Length - 1, m_EndSearchState, out _);
                     prevStartPos = offset + mlfsPos;
                     currentSearchStartPos = length - mlfsPos;
 
@@ -249,7 +250,7 @@ namespace SuperSocket.ProtoBase
 
                 if (rest > 0)
                 {
-                    prevStartPos = endMarkIndex + m_EndSearchState.Mark.Length;
+                    prevStartPos = offset + mlfsPos;
                     currentSearchStartPos = rest;
                     continue;
                 }
