@@ -73,12 +73,21 @@ namespace SuperSocket.ClientEngine
         {
             SqlConnection cnn = new SqlConnection(GetSqlConnectionString());
             SqlCommand cmd = cnn.CreateCommand();
-            cnn.Open();
-            cmd.CommandText = sqlText;
-            cmd.Parameters.AddRange(parameters);
-            // CloseConnection ties the connection's lifetime to the reader, since cnn cannot be
-            // disposed here while rows are unread.
-            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            try
+            {
+                cnn.Open();
+                cmd.CommandText = sqlText;
+                cmd.Parameters.AddRange(parameters);
+                // CloseConnection ties the connection's lifetime to the reader, since cnn cannot be
+                // disposed here while rows are unread.
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                cmd.Dispose();
+                cnn.Dispose();
+                throw;
+            }
         }
     }
 }
