@@ -20,7 +20,7 @@ namespace SuperSocket.ProtoBase
 
         private int m_packageLen = 0;
         // 标记长度字段读取的字节数，用来重组分包的数据
-        private int m_IsReadLen = 0;
+        private int m_LenBytesRead = 0;
         //  包长度定长
         private int m_FixedLen = 0;
         /// <summary>
@@ -95,7 +95,7 @@ namespace SuperSocket.ProtoBase
         {
             rest = 0;
 
-            int prevStartPos, currentSearchStartPos;
+            int searchStartPos, searchLength;
 
             ArraySegment<byte> segment = data.Last;
             byte[] buffer = segment.Array;
@@ -131,21 +131,21 @@ namespace SuperSocket.ProtoBase
                 }
 
                 m_FoundBegin = true;
-                prevStartPos = offset + mlfsPos;
+                searchStartPos = offset + mlfsPos;
                 // Nothing after the begin mark in this segment, so return and read the length
                 // field next call.
-                if (!((offset + length) > prevStartPos))
+                if (!((offset + length) > searchStartPos))
                     return default(TPackageInfo);
 
                 // Number of bytes after the begin mark; for example offset 0, length 10 and mark
                 // end at 2 gives 8.
-                currentSearchStartPos = (offset + length) - prevStartPos;
+                searchLength = (offset + length) - searchStartPos;
             }
             else
             {
-                prevStartPos = offset;
+                searchStartPos = offset;
                 // Continuing a package already begun, so the whole new segment is searched.
-                currentSearchStartPos = length;
+                searchLength = length;
             }
 
             while (true)
@@ -154,26 +154,26 @@ namespace SuperSocket.ProtoBase
                 // gathered.
                 if (m_packageLen == 0)
                 {
-                    if (currentSearchStartPos > 0)
+                    if (searchLength > 0)
                     {
                         if (m_packagelenbuffer == null)
                         {
                             m_packagelenbuffer = new byte[m_FixedLen];
-                            m_IsReadLen = 0;
+                            m_LenBytesRead = 0;
                         }
-                        for (int i = 0; i < currentSearchStartPos; i++)
+                        for (int i = 0; i < searchLength; i++)
                         {
-                            if (m_IsReadLen < m_FixedLen)
+                            if (m_LenBytesRead < m_FixedLen)
                             {
-                                m_packagelenbuffer[m_IsReadLen] = buffer[prevStartPos + i];
-                                m_IsReadLen++;
+                                m_packagelenbuffer[m_LenBytesRead] = buffer[searchStartPos + i];
+                                m_LenBytesRead++;
                             }
                             else
                             {
                                 break;
                             }
                         }
-                        if (m_IsReadLen == m_FixedLen)
+                        if (m_LenBytesRead == m_FixedLen)
                         {
                             // Reads the length in the machine's byte order, so m_FixedLen must be
                             // at least 4.
@@ -204,7 +204,7 @@ namespace SuperSocket.ProtoBase
                 int endMarkPos;
                 // An end-mark byte sequence can also appear inside the body, so each match is
                 // checked against the expected package length.
-                var endMarkIndex = StateFullSearch.SearchMark(buffer, prevStartPos, currentSearchStartPos, m_EndSearchState, out endMarkPos);
+                var endMarkIndex = StateFullSearch.SearchMark(buffer, searchStartPos, searchLength, m_EndSearchState, out endMarkPos);
 
                 if (endMarkIndex < 0)
                 {
@@ -222,10 +222,10 @@ namespace SuperSocket.ProtoBase
                 {
                     // continue find end mark
                     StateFullSearch.SearchMark(m_EndSearchState.Mark, 1, m_EndSearchState.Mark.Length - 1, m_EndSearchState, out _);
-                    prevStartPos = offset + mlfsPos;
-                    currentSearchStartPos = length - mlfsPos;
+                    searchStartPos = offset + mlfsPos;
+                    searchLength = length - mlfsPos;
 
-                    if (currentSearchStartPos == 0)
+                    if (searchLength == 0)
                         return default(TPackageInfo);
                     continue;
                 }
@@ -250,8 +250,8 @@ namespace SuperSocket.ProtoBase
 
                 if (rest > 0)
                 {
-                    prevStartPos = offset + mlfsPos;
-                    currentSearchStartPos = rest;
+                    searchStartPos = offset + mlfsPos;
+                    searchLength = rest;
                     continue;
                 }
 
@@ -294,7 +294,7 @@ namespace SuperSocket.ProtoBase
             // A fresh buffer is allocated so a previously returned package cannot share the length
             // bytes.
             m_packagelenbuffer = new byte[m_FixedLen];
-            m_IsReadLen = 0;
+            m_LenBytesRead = 0;
         }
     }
 }
