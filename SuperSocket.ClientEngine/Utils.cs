@@ -48,8 +48,7 @@ namespace SuperSocket.ClientEngine
                 // ReadXml into a table with no columns needs that inline schema; bytes without it
                 // throw.
                 table.ReadXml(ms);
-                object obj = table;
-                return obj;
+                return table;
             }
 
         }
