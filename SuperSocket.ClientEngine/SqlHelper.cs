@@ -18,7 +18,7 @@ namespace SuperSocket.ClientEngine
             return Environment.GetEnvironmentVariable("SQLHELPER_CONNECTION_STRING") ?? "Data Source=203.0.113.10,1344; User ID=sa;Password=<password>;Initial Catalog=pigFarmSteward;";
         }
 
-        //Execute the SQL statement of no return valuesss
+        //Execute the SQL statement of no return value
         public static int ExecuteNonQuery(string sql, params SqlParameter[] parameters)
         {
             using (SqlConnection myConn = new SqlConnection(GetSqlConnectionString()))

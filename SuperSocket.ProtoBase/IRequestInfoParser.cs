@@ -5,6 +5,6 @@ namespace SuperSocket.ProtoBase
         /// <summary>
         /// Builds a request from the length bytes of source that start at offset.
         /// </summary>
-        TRequestInfo ParseRequestInfo(byte[] source, int offset, int lengh);
+        TRequestInfo ParseRequestInfo(byte[] source, int offset, int length);
     }
 }

@@ -18,13 +18,13 @@ namespace ProtoBaseExample
     /// </summary>
     public class DeviceRequestParser : IRequestInfoParser<DeviceRequest>
     {
-        public DeviceRequest ParseRequestInfo(byte[] source, int offset, int lengh)
+        public DeviceRequest ParseRequestInfo(byte[] source, int offset, int length)
         {
             return new DeviceRequest
             {
                 Key = Encoding.ASCII.GetString(source, offset + 6, 4),
                 Header = Encoding.ASCII.GetString(source, offset + 10, 8),
-                Body = Encoding.UTF8.GetString(source, offset + 18, lengh - 20)
+                Body = Encoding.UTF8.GetString(source, offset + 18, length - 20)
             };
         }
     }
